@@ -12,8 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
-enum AgentConsent { Decline, Ask, Approved }
-
 // 本机执行内核：按 获取报价 -> 核验余额 -> 预扣 -> 提交 -> 执行 的顺序控制每一步
 sealed class AgentRunner {
     internal const int MaxSteps = 120;
@@ -249,7 +247,7 @@ sealed class AgentRunner {
             // 插件调用每次都需用户确认
             while (pluginStep || !ReadOnly.Contains(action.Kind) && !(CurrentAdvanced == null ? advanced : CurrentAdvanced())) {
                 var answer = await Confirm(action, token);
-                if (answer == AgentConsent.Decline) {
+                if (answer == AgentConsent.Denied) {
                     result.Status = "stopped"; result.Message = "你取消了本步操作，任务已停止。"; return result;
                 }
                 await Checkpoint(token); // 确认框打开期间收到的补充优先于本次动作
@@ -454,4 +452,23 @@ sealed class AgentRunner {
         "read_batch", "verify_artifacts", "visual_review", "ask", "done" };
     static readonly HashSet<string> Visual = new HashSet<string> {
         "click", "double_click", "right_click", "scroll", "type", "key", "wait", "screenshot" };
+}
+
+// 一次观察：截图或本机图片（data URL），附带尺寸；视觉验收时记下所渲染文件的路径和哈希。
+sealed class AgentObservation {
+    internal string Image, Source, ReviewPath, ReviewHash;
+    internal int Width, Height;
+    internal System.Drawing.Rectangle Screen;
+}
+
+sealed class AgentRunResult {
+    internal string Status, Message, Workspace, Verification;
+    internal int Steps;
+    internal long Reserved;
+    internal List<Dictionary<string, object>> Artifacts = new List<Dictionary<string, object>>();
+    internal Dictionary<string, object> ToDictionary() {
+        return new Dictionary<string, object> {
+            { "status", Status }, { "message", Message }, { "workspace", Workspace }, { "steps", Steps },
+            { "reserved", Reserved }, { "verification", Verification }, { "artifacts", Artifacts } };
+    }
 }

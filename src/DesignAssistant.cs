@@ -19,7 +19,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Collections;
 using WebView2Control = Microsoft.Web.WebView2.WinForms.WebView2;
-using CoreWebView2ScriptDialogType = Microsoft.Web.WebView2.Core.CoreWebView2ScriptDialogType;
+using CoreWebView2ScriptDialogType = Microsoft.Web.WebView2.Core.CoreWebView2ScriptDialogKind;
 using CoreWebView2MoveFocusReason = Microsoft.Web.WebView2.Core.CoreWebView2MoveFocusReason;
 
 internal static class AgentTransport {
@@ -293,5 +293,41 @@ internal sealed class AgentTaskRecord {
             file.Write(bytes, 0, bytes.Length); file.Flush(true);
         }
         if (File.Exists(path)) { File.Replace(temp, path, null); } else { File.Move(temp, path); }
+    }
+}
+
+// 云端模型：每步先报价（按消息字节数和是否附图），再带着报价提交作业并等待结果。
+internal sealed class HttpAgentBackend : IAgentBackend {
+    private readonly HttpClient client;
+    private readonly AgentTaskRecord record;
+
+    internal HttpAgentBackend(HttpClient client, AgentTaskRecord record) {
+        this.client = client; this.record = record;
+    }
+
+    public Task<Dictionary<string, object>> Quote(
+            List<object> messages, bool image, System.Threading.CancellationToken token) {
+        return AgentTransport.Post(client,
+            new { textBytes = AgentTransport.TextBytes(messages), image }, true, null, token);
+    }
+
+    public Task<Dictionary<string, object>> Submit(List<object> messages, AgentObservation observation,
+            Dictionary<string, object> quote, System.Threading.CancellationToken token) {
+        return AgentTransport.Post(client, new {
+            messages, textBytes = AgentTransport.TextBytes(messages),
+            image = observation == null ? null : observation.Image
+        }, false, quote, token, record.Submitting, record.Accepted);
+    }
+
+    // 并行子任务各有自己的回执，互不覆盖。
+    internal async Task<Dictionary<string, object>> SubmitReview(List<object> messages,
+            Dictionary<string, object> quote, System.Threading.CancellationToken token) {
+        Action<string> accepted; Action received;
+        Action<string> submitting = record.BindSubmission(out accepted, out received);
+        var response = await AgentTransport.Post(client, new {
+            messages, textBytes = AgentTransport.TextBytes(messages), image = (string)null
+        }, false, quote, token, submitting, accepted);
+        received();
+        return response;
     }
 }

@@ -91,13 +91,15 @@ internal static class AgentIsolation {
     throw new TimeoutException("等待沙箱结果超过10分钟。");
    await Task.Delay(350, token);
   }
-  string raw = ReadOutput(workspace, id + @"\output\exit.code", 32);
+  string raw = ReadOutput(workspace,
+    Path.Combine(id, "output", "exit.code"), 32);
   int code;
   if (!int.TryParse(raw.Trim(), out code))
    throw new Exception("沙箱未返回有效退出码。");
   string outPath = Path.Combine(stagedOutput, "console.log");
   string log = File.Exists(outPath) ?
-   ReadOutput(workspace, id + @"\output\console.log", 10000) : "";
+   ReadOutput(workspace, Path.Combine(id, "output", "console.log"),
+     10000) : "";
   complete = true;
   return "沙箱退出码 " + code + "；输出目录：" +
    Path.Combine(id, "output") + "\n" + log;

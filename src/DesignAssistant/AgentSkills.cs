@@ -82,7 +82,8 @@ internal static class AgentSkills {
   return docs.Length == 1 ? docs[0] : null;
  }
  private static void Unzip(byte[] data, string dir) {
-  string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+  string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) +
+    Path.DirectorySeparatorChar;
   using (ZipArchive zip = new ZipArchive(new MemoryStream(data))) {
    foreach (ZipArchiveEntry entry in zip.Entries) {
     if (entry.FullName.EndsWith("/")) continue;

@@ -200,7 +200,7 @@ sealed class ComputerAgentWindow : Form {
             var cookies=await web.CoreWebView2.CookieManager.GetCookiesAsync("https://workbench.example/").ConfigureAwait(true); token.ThrowIfCancellationRequested();
             string sessionValue=""; foreach(var cookie in cookies) if(cookie.Name=="master_session") sessionValue=cookie.Value;
             if(sessionValue.Length == 0) throw new Exception("请先登录总助账号。");
-            string sessionHash=LocalWorkbench.SessionHash(sessionValue); if(resume!=null && Value(resume,"session")!=sessionHash) throw new Exception("原登录会话已失效或已切换账号。");
+            string sessionHash=LocalWorkbench.SessionHash(sessionValue); if(resume!=null && Value(resume,"fingerprint")!=sessionHash) throw new Exception("原登录会话已失效或已切换账号。");
             record = original ?? new AgentTaskRecord(AgentTaskRecord.DefaultRoot, advanced);
             workspace = (original == null ? AgentPaths.CreateWorkspace(record.Id) : original.WorkspacePath);
             if(original==null) {
@@ -297,13 +297,13 @@ sealed class ComputerAgentWindow : Form {
     async Task<AgentConsent> ConfirmAction(AgentAction action, CancellationToken ct) {
         if(inline) {
             var response=await RequestInline("confirm", action.Describe(), ct, action.Kind!="mcp_list" && action.Kind!="mcp_call");
-            return response=="allow" ? AgentConsent.Allow : response=="permission-changed" ? AgentConsent.PermissionChanged : AgentConsent.Refuse;
+            return response=="allow" ? AgentConsent.Approved : response=="permission-changed" ? AgentConsent.PermissionChanged : AgentConsent.Denied;
         }
         Reveal();
         bool allowed=MessageBox.Show(this, action.Describe() + "\r\n\r\n允许执行这一步？", "普通授权 · 操作确认", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
         ct.ThrowIfCancellationRequested();
         if(allowed) { Hide(); await Task.Delay(350, ct); }
-        return allowed ? AgentConsent.Allow : AgentConsent.Refuse;
+        return allowed ? AgentConsent.Approved : AgentConsent.Denied;
     }
     async Task<string> Ask(string question, CancellationToken ct) {
         if(inline) return await RequestInline("ask", question, ct);
