@@ -314,8 +314,7 @@ internal sealed class HttpAgentBackend : IAgentBackend {
     public Task<Dictionary<string, object>> Submit(List<object> messages, AgentObservation observation,
             Dictionary<string, object> quote, System.Threading.CancellationToken token) {
         return AgentTransport.Post(client, new {
-            messages, textBytes = AgentTransport.TextBytes(messages),
-            image = observation == null ? null : observation.Image
+            messages, image = observation == null ? null : observation.Image
         }, false, quote, token, record.Submitting, record.Accepted);
     }
 
@@ -325,7 +324,7 @@ internal sealed class HttpAgentBackend : IAgentBackend {
         Action<string> accepted; Action received;
         Action<string> submitting = record.BindSubmission(out accepted, out received);
         var response = await AgentTransport.Post(client, new {
-            messages, textBytes = AgentTransport.TextBytes(messages), image = (string)null
+            messages, image = (string)null
         }, false, quote, token, submitting, accepted);
         received();
         return response;
