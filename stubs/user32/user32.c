@@ -25,9 +25,16 @@ int RegisterHotKey(void *window, int id, unsigned modifiers, unsigned key) {
   fprintf(stderr, "user32: RegisterHotKey id %d modifiers 0x%x key 0x%x accepted (never fires here)\n", id, modifiers, key); return 1;
 }
 int UnregisterHotKey(void *window, int id) { fprintf(stderr, "user32: UnregisterHotKey id %d\n", id); return 1; }
-void *WindowFromPoint(POINT p) { fprintf(stderr, "user32: WindowFromPoint %d,%d -> fake window 0x10001\n", p.x, p.y); return (void *)0x10001; }
+static POINT seen; /* the last point asked about: its window is the fake handle 0x10001 */
+void *WindowFromPoint(POINT p) { fprintf(stderr, "user32: WindowFromPoint %d,%d -> fake window 0x10001\n", p.x, p.y); seen = p; return (void *)0x10001; }
 void *GetAncestor(void *window, unsigned flags) { fprintf(stderr, "user32: GetAncestor %p flags %u -> itself\n", window, flags); return window; }
-int SetForegroundWindow(void *window) { fprintf(stderr, "user32: SetForegroundWindow %p -> TRUE\n", window); return 1; }
+/* Activates the window found by WindowFromPoint: the pointer goes back over it (Xvfb's focus follows the pointer). */
+int SetForegroundWindow(void *window) {
+  char xs[16], ys[16]; snprintf(xs, sizeof xs, "%d", seen.x); snprintf(ys, sizeof ys, "%d", seen.y);
+  fprintf(stderr, "user32: SetForegroundWindow %p -> pointer back to %d,%d, TRUE\n", window, seen.x, seen.y);
+  if (window == (void *)0x10001) XDO("mousemove", xs, ys);
+  return 1;
+}
 int ShowWindow(void *window, int command) { fprintf(stderr, "user32: ShowWindow %p command %d\n", window, command); return 1; }
 void *OpenInputDesktop(unsigned flags, int inherit, unsigned access) { fprintf(stderr, "user32: OpenInputDesktop -> fake desktop 0x20001 (never locked)\n"); return (void *)0x20001; }
 int SwitchDesktop(void *desktop) { fprintf(stderr, "user32: SwitchDesktop %p -> TRUE\n", desktop); return 1; }
