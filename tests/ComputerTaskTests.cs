@@ -57,6 +57,18 @@ public class ComputerTaskTests {
     }
 
     [Fact]
+    public async Task DoneNeedsAVisualReviewOfTheCurrentVersion() {
+        var cloud = new FakeCloud(Act("visual_review", new { path = "a.png" }), Act("command", new { text = "重画" }), Act("done", new { artifacts = new[] { "a.png" } }),
+            Act("visual_review", new { path = "a.png" }), Act("done", new { artifacts = new[] { "a.png" } }));
+        var runner = Runner(cloud, "画一张图");
+        Action<System.Drawing.Color> draw = c => { using (var b = new System.Drawing.Bitmap(8, 8)) { b.SetPixel(0, 0, c); b.Save(Path.Combine(workspace, "a.png"), System.Drawing.Imaging.ImageFormat.Png); } };
+        draw(System.Drawing.Color.Red); runner.Execute = (a, o, t) => { draw(System.Drawing.Color.Blue); return Task.FromResult("已重画"); };
+        var result = await runner.Run(CancellationToken.None);
+        Assert.Equal("completed", result.Status); Assert.Contains("请先用 visual_review", cloud.Bodies[3]);
+        Assert.Equal("image_decode_sha256+visual_sample", result.Artifacts.Single()["verification"]);
+    }
+
+    [Fact]
     public async Task NormalModeAsksBeforeChangingAndStopsWhenDenied() {
         var cloud = new FakeCloud(Act("read_file", new { path = "." }), Act("command", new { text = "dir" }));
         var result = await Runner(cloud, "任务", advanced: false).Run(CancellationToken.None);
