@@ -57,7 +57,7 @@ internal static class AgentVisualReview {
   }
   private static string Tail(string log) { log = (log ?? "").Trim(); return log.Length == 0 ? "" : "（" + (log.Length > 300 ? log.Substring(log.Length - 300) : log) + "）"; }
 
-  // 启动外部组件并收集输出；取消或超时结束其进程及子进程（如 soffice.bin）：Windows 用 taskkill /T，Mono 下按 /proc 查找。
+  // 启动外部组件并收集输出；取消或超时结束其进程及子进程（如 soffice.bin）：同命令一样由 DesktopInput.End 结束。
   internal static async Task<string> Run(string file, string arguments, string folder, CancellationToken token, TimeSpan limit) {
     var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder ?? Path.GetTempPath() };
     Process process;
@@ -71,27 +71,10 @@ internal static class AgentVisualReview {
           if (clock.Elapsed > limit) throw new TimeoutException(Path.GetFileName(file) + " 超过 " + (int)limit.TotalSeconds + " 秒未结束，已停止。");
           await Task.Delay(100, token);
         }
-      } catch { End(process); throw; }
+      } catch { DesktopInput.End(process); throw; }
       await Task.WhenAny(Task.WhenAll(output, error), Task.Delay(5000));
       return (output.IsCompleted ? output.Result : "") + (error.IsCompleted ? error.Result : "");
     }
-  }
-  private static void End(Process process) {
-    try {
-      if (process.HasExited) return;
-      if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-        using (var kill = Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "taskkill.exe"), "/PID " + process.Id + " /T /F") { UseShellExecute = false, CreateNoWindow = true })) kill.WaitForExit(5000);
-      else if (Directory.Exists("/proc")) foreach (var id in Tree(process.Id)) try { using (var child = Process.GetProcessById(id)) child.Kill(); } catch (Exception) { }
-      if (!process.HasExited) process.Kill();
-    } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
-  }
-  // 非 Windows（Mono）：按 /proc 的父进程号找出全部子孙进程，先收集再结束，免得子进程被托管给 init 后漏掉。
-  private static List<int> Tree(int root) {
-    var parents = new Dictionary<int, int>();
-    foreach (var dir in Directory.GetDirectories("/proc")) { int id; if (int.TryParse(Path.GetFileName(dir), out id)) try { string stat = File.ReadAllText(Path.Combine(dir, "stat")); parents[id] = int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]); } catch (Exception) { } }
-    var tree = new List<int> { root };
-    for (int i = 0; i < tree.Count; i++) foreach (var pair in parents) if (pair.Value == tree[i]) tree.Add(pair.Key);
-    tree.RemoveAt(0); return tree;
   }
 }
 

@@ -126,7 +126,7 @@ internal static class DesktopInput {
       }
     } finally { try { File.Delete(script); } catch (IOException) { } }
   }
-  static void End(Process p) {
+  internal static void End(Process p) {
     try {
       if (Environment.OSVersion.Platform == PlatformID.Win32NT)
         using (var kill = Process.Start(new ProcessStartInfo("taskkill", "/T /F /PID " + p.Id) { UseShellExecute = false, CreateNoWindow = true })) kill.WaitForExit(10000);
