@@ -116,7 +116,7 @@ internal sealed class AdvancedTool {
   internal async Task<string> Probe(string path, CancellationToken token) {
     if (string.IsNullOrEmpty(path) || !File.Exists(path)) throw new Exception("文件不存在：" + path);
     string console = Path.ChangeExtension(path, ".com"); // Windows 上 soffice.exe 不向控制台输出，版本由同目录的 soffice.com 给出
-    if (this == Office && Environment.OSVersion.Platform == PlatformID.Win32NT && File.Exists(console)) path = console;
+    if (this == Office && File.Exists(console)) path = console;
     string text = await AgentVisualReview.Run(path, version, null, token, TimeSpan.FromSeconds(60));
     foreach (var line in text.Split('\r', '\n')) if (Regex.IsMatch(line, @"\d+\.\d+")) return Regex.Replace(line, @"\s+Copyright.*$", "").Trim();
     throw new Exception(Path.GetFileName(path) + " 没有返回版本信息，可能不是 " + Title + " 组件。");

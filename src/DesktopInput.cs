@@ -128,21 +128,8 @@ internal static class DesktopInput {
   }
   internal static void End(Process p) {
     try {
-      if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-        using (var kill = Process.Start(new ProcessStartInfo("taskkill", "/T /F /PID " + p.Id) { UseShellExecute = false, CreateNoWindow = true })) kill.WaitForExit(10000);
-      else foreach (int id in Tree(p.Id)) try { using (var child = Process.GetProcessById(id)) child.Kill(); } catch (ArgumentException) { } catch (InvalidOperationException) { } catch (Win32Exception) { }
+      using (var kill = Process.Start(new ProcessStartInfo("taskkill", "/T /F /PID " + p.Id) { UseShellExecute = false, CreateNoWindow = true })) kill.WaitForExit(10000);
       if (!p.HasExited) p.Kill();
     } catch (InvalidOperationException) { } catch (Win32Exception) { }
-  }
-  // 非 Windows（Mono）没有 taskkill：从 /proc 找出全部子孙进程。
-  static List<int> Tree(int root) {
-    var parents = new Dictionary<int, int>(); int id;
-    foreach (string dir in Directory.GetDirectories("/proc")) {
-      if (!int.TryParse(Path.GetFileName(dir), out id)) continue;
-      try { string stat = File.ReadAllText(dir + "/stat"); parents[id] = int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    }
-    var tree = new List<int> { root };
-    for (int i = 0; i < tree.Count; i++) foreach (var pair in parents) if (pair.Value == tree[i]) tree.Add(pair.Key);
-    return tree;
   }
 }

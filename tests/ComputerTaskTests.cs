@@ -78,7 +78,7 @@ public class ComputerTaskTests {
     [Fact]
     public async Task IsolatedModeRefusesHostActions() {
         var cloud = new FakeCloud(Act("command", new { text = "dir" }), Act("type", new { text = "abc" }), Act("done"));
-        var runner = Runner(cloud, "任务"); runner.IsolatedCommands = true;
+        var runner = Runner(cloud, "任务", advanced: false); runner.IsolatedCommands = true;
         Assert.Equal("completed", (await runner.Run(CancellationToken.None)).Status);
         Assert.Equal(2, cloud.Bodies[2].Split(new[] { "隔离模式拒绝了" }, StringSplitOptions.None).Length - 1); Assert.Empty(asked);
     }

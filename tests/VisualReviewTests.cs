@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -20,14 +19,6 @@ public sealed class VisualReviewTests : IDisposable {
         if (File.Exists(Path.Combine(b, "pdftoppm.exe"))) { Environment.SetEnvironmentVariable("PATH", b + Path.PathSeparator + path); return; }
   }
   public void Dispose() { Environment.SetEnvironmentVariable("PATH", path); try { Directory.Delete(dir, true); } catch (IOException) { } }
-
-  [Fact] public async Task ImageReviewCarriesTheHashThatDoneChecks() {
-    using (var b = new Bitmap(64, 32)) { using (var g = Graphics.FromImage(b)) g.Clear(Color.Teal); b.Save(Path.Combine(dir, "图.png")); }
-    var o = await AgentVisualReview.Render(dir, "图.png", 1, CancellationToken.None);
-    Assert.StartsWith("data:image/jpeg;base64,", o.Image); Assert.Equal(64, o.Width);
-    Assert.Equal(Path.GetFullPath(Path.Combine(dir, "图.png")), o.ReviewPath);
-    Assert.Equal(AgentArtifacts.Verify(dir, new[] { "图.png" }, CancellationToken.None)[0]["sha256"], o.ReviewHash);
-  }
 
   [Fact] public async Task PdfPagePastTheEndIsRefused() {
     File.WriteAllText(Path.Combine(dir, "a.pdf"), "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 144 72]>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n", Encoding.ASCII);

@@ -66,19 +66,23 @@ public class WindowTests {
 
     [Fact]
     public void InlineTaskAsksConsentThenNeedsASession() {
-        using (var main = new AssistantWindow("about:blank", null)) {
-            var web = Browser(main); var agent = new ComputerAgentWindow(main, web); var kinds = new List<string>(); string reply = "deny";
-            agent.Interaction = r => { var d = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(r));
-                kinds.Add((string)d["kind"]); agent.AnswerFromWorkbench((string)d["id"], reply); };
-            Dictionary<string, object> result = null; agent.RunFromWorkbench("整理桌面", "advanced").ContinueWith(t => result = t.Result);
-            Pump(() => result != null);
-            Assert.Equal("cancelled", result["status"]);
-            reply = "allow"; result = null; agent.RunFromWorkbench("整理桌面", "normal").ContinueWith(t => result = t.Result);
-            Pump(() => result != null);
-            Assert.Equal("failed", result["status"]); Assert.Equal("请先登录总助账号。", result["message"]);
-            Assert.Equal(new[] { "authorize", "authorize" }, kinds);
-            Assert.Throws<Exception>(() => agent.AddMessageFromWorkbench("补充"));
-            agent.Dispose();
+        using (var main = new AssistantWindow("https://localhost:8443/", null)) {
+            main.Show(); var web = All<WebView2>(main).Single(); Pump(() => web.CoreWebView2 != null && web.CoreWebView2.Source == "https://localhost:8443/");
+            var boxes = All<TextBox>(web).ToList(); var send = All<Button>(web).Single(b => b.Text.Contains("JSON"));
+            Action<string> page = json => { boxes[2].Text = json; send.PerformClick(); };
+            page("{\"type\":\"agent-run\",\"prompt\":\"整理桌面\",\"mode\":\"normal\"}");
+            var end = DateTime.UtcNow.AddSeconds(2); while (DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
+            Assert.DoesNotContain("agent-", boxes[3].Text);
+            Open(web, "https://designhub.example/");
+            page("{\"type\":\"agent-run\",\"prompt\":\"整理桌面\",\"mode\":\"normal\"}");
+            Pump(() => boxes[3].Text.Contains("\"type\":\"agent-interaction\""));
+            var ask = System.Text.RegularExpressions.Regex.Match(boxes[3].Text, "\\{[^\\n]*\"type\":\"agent-interaction\"[^\\n]*\\}").Value;
+            var request = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(ask);
+            Assert.Equal("authorize", request["kind"]);
+            page("{\"type\":\"agent-answer\",\"id\":\"" + request["id"] + "\",\"answer\":\"allow\"}");
+            Pump(() => boxes[3].Text.Contains("agent-result") || boxes[3].Text.Contains("agent-error"));
+            Assert.Contains("\"type\":\"agent-result\",\"result\":{\"status\":\"failed\",\"message\":\"请先登录总助账号。\"}", boxes[3].Text);
+            page("{\"type\":\"agent-message\",\"text\":\"补充\"}"); Pump(() => boxes[3].Text.Contains("agent-notice"));
         }
     }
 
