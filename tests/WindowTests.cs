@@ -69,12 +69,12 @@ public class WindowTests {
         using (var main = new AssistantWindow("https://localhost:8443/", null)) {
             main.Show(); var web = All<WebView2>(main).Single(); Pump(() => web.CoreWebView2 != null && web.CoreWebView2.Source == "https://localhost:8443/");
             var boxes = All<TextBox>(web).ToList(); var send = All<Button>(web).Single(b => b.Text.Contains("JSON"));
-            Action<string> page = json => { boxes[2].Text = json; send.PerformClick(); };
-            page("{\"type\":\"agent-run\",\"prompt\":\"整理桌面\",\"mode\":\"normal\"}");
-            var end = DateTime.UtcNow.AddSeconds(2); while (DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
+            Action<string> page = json => { boxes[2].Text = json; send.PerformClick(); }; string run = "{\"type\":\"agent-run\",\"prompt\":\"整理桌面\",\"mode\":\"normal\"}";
+            page(run);
+            var end = DateTime.UtcNow.AddSeconds(2); Pump(() => DateTime.UtcNow >= end);
             Assert.DoesNotContain("agent-", boxes[3].Text);
             Open(web, "https://designhub.example/");
-            page("{\"type\":\"agent-run\",\"prompt\":\"整理桌面\",\"mode\":\"normal\"}");
+            page(run);
             Pump(() => boxes[3].Text.Contains("\"type\":\"agent-interaction\""));
             var ask = System.Text.RegularExpressions.Regex.Match(boxes[3].Text, "\\{[^\\n]*\"type\":\"agent-interaction\"[^\\n]*\\}").Value;
             var request = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(ask);
