@@ -200,7 +200,7 @@ sealed class AgentRunner {
             if (action.Kind == "done") {
                 try {
                     var paths = action.ArtifactPaths("artifacts");
-                    if (Regex.IsMatch(goal, @"(?i)\b(pptx?|powerpoint)\b|演示文稿|幻灯片")
+                    if (Regex.IsMatch(goal, @"(?i)(?<![a-z0-9_])(pptx?|powerpoint)(?![a-z0-9_])|演示文稿|幻灯片")
                         && Array.Exists(paths, path => path.EndsWith(".pptx", StringComparison.OrdinalIgnoreCase)) == false)
                         throw new Exception("用户要求PPT成品，必须生成并列出.pptx文件，不能只交付网页或脚本。");
                     foreach (string expected in promised)

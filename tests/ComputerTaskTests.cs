@@ -48,11 +48,11 @@ public class ComputerTaskTests {
     public async Task DoneIsRefusedUntilPromisedAndPptArtifactsExist() {
         var cloud = new FakeCloud(Act("plan", new { text = "做PPT", artifacts = new[] { "a.pptx" } }), Act("done", new { artifacts = new string[0] }),
             Act("create_pptx", new { text = "{\"name\":\"a.pptx\",\"slides\":[{\"title\":\"封面\",\"body\":\"正文\"}]}" }), Act("done", new { artifacts = new[] { "a.pptx" } }));
-        var runner = Runner(cloud, "做一份 PPT 演示"); runner.SessionFingerprint = null;
+        var runner = Runner(cloud, "做一份PPT演示"); runner.SessionFingerprint = null;
         runner.Execute = (a, o, t) => Task.FromResult(LocalPptx.Create(a.Text, workspace, t, null));
         var result = await runner.Run(CancellationToken.None);
         Assert.Equal("completed", result.Status);
-        Assert.Contains("产物核验失败", cloud.Bodies[2]);
+        Assert.Contains("产物核验失败", cloud.Bodies[2]); Assert.Contains("用户要求PPT成品", cloud.Bodies[2]);
         Assert.Equal("office_package_xml_sha256", result.Artifacts.Single()["verification"]);
     }
 
