@@ -11,16 +11,12 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using System.Speech.Synthesis;
 using System.Security.Principal;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Collections;
-using WebView2Control = Microsoft.Web.WebView2.WinForms.WebView2;
-using CoreWebView2ScriptDialogType = Microsoft.Web.WebView2.Core.CoreWebView2ScriptDialogKind;
-using CoreWebView2MoveFocusReason = Microsoft.Web.WebView2.Core.CoreWebView2MoveFocusReason;
 
 internal static class AgentTransport {
     static AgentTransport() {

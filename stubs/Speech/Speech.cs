@@ -65,8 +65,3 @@ namespace System.Speech.Recognition {
         public void Dispose() { cancelled = true; }
     }
 }
-
-namespace System.Speech.Synthesis {
-    // 程序只以 using 引用这个命名空间。
-    public sealed class SpeechSynthesizer { }
-}

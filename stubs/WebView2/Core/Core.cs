@@ -13,8 +13,6 @@ using System.Threading.Tasks;
 namespace Microsoft.Web.WebView2.Core {
     public enum CoreWebView2WebResourceContext { All, Document, Stylesheet, Image, Media, Font, Script, XmlHttpRequest, Fetch, TextTrack, EventSource, Websocket, Manifest, SignedExchange, Ping, CspViolationReport, Other }
     [Flags] public enum CoreWebView2WebResourceRequestSourceKinds { None = 0, Document = 1, SharedWorker = 2, ServiceWorker = 4, All = -1 }
-    public enum CoreWebView2ScriptDialogKind { Alert, Confirm, Prompt, Beforeunload }
-    public enum CoreWebView2MoveFocusReason { Programmatic, Next, Previous }
 
     public sealed class CoreWebView2Cookie {
         internal CoreWebView2Cookie(string name, string value) { Name = name; Value = value; }
