@@ -97,7 +97,7 @@ internal sealed class AgentHistoryWindow : Form {
                 if(id==active) { label=state=="waiting_user"?"等待你的补充":state=="paused"?"已暂停":"正在执行"; }
                 string displayTime; DateTime created;
                 if(!DateTime.TryParse(ComputerAgentWindow.Value(data,"createdAtUtc"),out created)) { displayTime="时间未知"; }
-                else { DateTime local=created.ToLocalTime(); displayTime=local.ToString("yyyy-MM-dd HH:mm:ss"); }
+                else { displayTime=created.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"); }
                 ListViewItem item=new ListViewItem(new[] { displayTime, label??"未知状态", ComputerAgentWindow.Value(data,"steps"), ComputerAgentWindow.Value(data,"reservedUpperBound"), id });
                 bool resumable=AgentTaskRecord.CanResume(data);
                 data.Remove("checkpoint");

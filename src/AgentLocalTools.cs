@@ -59,18 +59,17 @@ internal static class AgentLocalTools {
 
   internal static async Task<string> Run(AgentAction action, string workspace, string skillsRoot, CancellationToken token, Action<string> progress) {
     token.ThrowIfCancellationRequested();
-      string workspaceFull = workspace;
       switch (action.Kind) {
-        case "read_file": return ReadFile(ReadPath(workspaceFull, action.Value("path")), action.Optional("offset", 1), action.Optional("limit", 400));
-        case "list_dir": return ListDir(ReadPath(workspaceFull, action.Value("path")));
-        case "search": return Search(ReadPath(workspaceFull, action.Value("path")), action.Value("pattern"), action.Value("glob"), token);
-        case "write_file": return WriteFile(WorkspacePath(workspaceFull, action.Value("path"), true), action.Text, action.Value("append").Equals("True", StringComparison.OrdinalIgnoreCase));
-        case "edit_file": return EditFile(WorkspacePath(workspaceFull, action.Value("path"), true), action.Value("old"), action.Value("new"));
+        case "read_file": return ReadFile(ReadPath(workspace, action.Value("path")), action.Optional("offset", 1), action.Optional("limit", 400));
+        case "list_dir": return ListDir(ReadPath(workspace, action.Value("path")));
+        case "search": return Search(ReadPath(workspace, action.Value("path")), action.Value("pattern"), action.Value("glob"), token);
+        case "write_file": return WriteFile(WorkspacePath(workspace, action.Value("path"), true), action.Text, action.Value("append").Equals("True", StringComparison.OrdinalIgnoreCase));
+        case "edit_file": return EditFile(WorkspacePath(workspace, action.Value("path"), true), action.Value("old"), action.Value("new"));
         case "read_batch": {
           var reads = new List<Task<string>>();
           foreach (var read in action.ReadBatch()) {
             reads.Add(Task.Run(async () => {
-              try { string text = await Run(read, workspaceFull, skillsRoot, token, null); return read.Kind + " " + read.Value("path") + ":" + Environment.NewLine + (text.Length > 2500 ? text.Substring(0, 2500) + "…（已截短）" : text); }
+              try { string text = await Run(read, workspace, skillsRoot, token, null); return read.Kind + " " + read.Value("path") + ":" + Environment.NewLine + (text.Length > 2500 ? text.Substring(0, 2500) + "…（已截短）" : text); }
               catch (OperationCanceledException) { throw; } catch (Exception ex) { return read.Kind + " " + read.Value("path") + ": " + ex.Message; }
             }, token));
           }

@@ -33,7 +33,7 @@ internal sealed class NativeDictation:IDisposable
  void Reply(string type,string id,string text)
  {
   if(disposed || owner.IsDisposed || !owner.IsHandleCreated) return;
-  owner.BeginInvoke(new Action(delegate{if(disposed || web.IsDisposed || web.CoreWebView2==null)return;Uri rosy;if(!Uri.TryCreate(web.CoreWebView2.Source,UriKind.Absolute,out rosy) || !Trusted(rosy))return;web.CoreWebView2.PostWebMessageAsJson(json.Serialize(new{type=type,id=id,text=text}));}));
+  owner.BeginInvoke(new Action(delegate{if(disposed || web.IsDisposed || web.CoreWebView2==null)return;Uri page;if(!Uri.TryCreate(web.CoreWebView2.Source,UriKind.Absolute,out page) || !Trusted(page))return;web.CoreWebView2.PostWebMessageAsJson(json.Serialize(new{type=type,id=id,text=text}));}));
  }
  static bool Trusted(Uri uri){return uri.Scheme=="https" && (uri.Host=="designhub.example" || uri.Host=="www.designhub.example");}
  void Receive(object sender,CoreWebView2WebMessageReceivedEventArgs args)
@@ -132,7 +132,7 @@ internal sealed class LocalWorkbench:IDisposable
     string session="";foreach(var cookie in cookies)if(cookie.Name=="master_session")session=cookie.Value;string fingerprint=SessionHash(session);var cached=Cached(fingerprint);
     if(session.Length>0 && cached!=null){Mode="本机工作台 · 云端账号与计费";Reply(args,Encoding.UTF8.GetBytes(Document(ComputerAgentWindow.Value(cached,"owner"),true)),"text/html; charset=utf-8");return;}
     var container=new CookieContainer();foreach(var cookie in cookies)container.Add(new Uri("https://designhub.example/"),new System.Net.Cookie(cookie.Name,cookie.Value,"/"));
-    HttpMessageHandler legacyHandler=null;if(profileHandler==null){var h=new HttpClientHandler();h.AllowAutoRedirect=false;h.CookieContainer=container;legacyHandler=h;}HttpMessageHandler handler=profileHandler!=null?profileHandler(container):legacyHandler;using(handler){using(var client=new HttpClient(handler)){client.Timeout=TimeSpan.FromSeconds(6);client.MaxResponseContentBufferSize=2097152;System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
+    HttpMessageHandler handler=profileHandler!=null?profileHandler(container):new HttpClientHandler{AllowAutoRedirect=false,CookieContainer=container};using(handler){using(var client=new HttpClient(handler)){client.Timeout=TimeSpan.FromSeconds(6);client.MaxResponseContentBufferSize=2097152;System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
       using(var response=await client.GetAsync("https://designhub.example/",stop.Token)){if(disposed)return;if(response.StatusCode==System.Net.HttpStatusCode.Found || response.StatusCode==System.Net.HttpStatusCode.SeeOther){Mode="请登录云端账户";Reply(args,new byte[0],"text/html",302,"Location: https://designhub.example/login\r\n");return;}response.EnsureSuccessStatusCode();string ownerSource=await response.Content.ReadAsStringAsync();string owner=ProfileOwner(ownerSource);if(owner==null)throw new Exception("Invalid account profile");try{Save(owner,fingerprint);}catch{}Mode="本机工作台 · 云端账号与计费";Reply(args,Encoding.UTF8.GetBytes(Document(owner,false)),"text/html; charset=utf-8");}}}
    }catch(OperationCanceledException){if(!disposed){Mode="本机工作台 · 暂未连接云端";Reply(args,Encoding.UTF8.GetBytes(Document("desktop-offline",true)),"text/html; charset=utf-8");}}
    catch{if(!disposed){Mode="本机工作台 · 暂未连接云端";Reply(args,Encoding.UTF8.GetBytes(Document("desktop-offline",true)),"text/html; charset=utf-8");}}
