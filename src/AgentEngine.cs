@@ -206,7 +206,7 @@ sealed class AgentRunner {
                     foreach (string expected in promised)
                         if (!Array.Exists(paths, path => path.Equals(expected, StringComparison.OrdinalIgnoreCase)))
                             throw new Exception("完成回执缺少计划承诺的产物：" + expected);
-                    if (paths.Length == 0 && AgentArtifacts.ContainsFiles(workspace, "附件"))
+                    if (paths.Length == 0 && AgentArtifacts.ContainsFiles(workspace, AgentLocalTools.InputFolder))
                         throw new Exception("作品目录存在文件，但完成回执未列出产物。请列出需要交付的文件。");
                     var checks = await Task.Run(() => AgentArtifacts.Verify(workspace, paths, token), token);
                     await Checkpoint(token); // 耗时核验后重新确认，旧任务不写完成状态
